@@ -78,6 +78,9 @@ namespace VPNTray
                 await Task.Delay(500);
 
                 string apiResponse;
+                string url = _variableStore.Resolve(_dataTemplate);
+                if (string.IsNullOrWhiteSpace(url))
+                    url = "https://ipapi.co/yaml";
 
                 using (var client = new WebClient())
                 {
@@ -86,7 +89,7 @@ namespace VPNTray
                     {
                         // The blocking download runs on a pool thread; the response is YAML, one
                         // key: value per line.
-                        return client.DownloadString("https://ipapi.co/yaml");
+                        return client.DownloadString(url);
                     });
                 }
 

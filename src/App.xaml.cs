@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace VPNTray
+{
+    public partial class App : Application
+    {
+    }
+}
