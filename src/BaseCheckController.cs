@@ -18,6 +18,10 @@ namespace VPNTray
         /// Seconds until the next run; subclasses may shorten it for quick retries.
         /// </summary>
         protected int _intervalSeconds;
+        /// <summary>
+        /// The configured Interval, else the type's default; retries return to it.
+        /// </summary>
+        protected readonly int _normalIntervalSeconds;
 
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -44,6 +48,7 @@ namespace VPNTray
             _dataTemplate = config.GetValueOrDefault("Data", string.Empty);
             if (!int.TryParse(config.GetValueOrDefault("Interval", null), out _intervalSeconds))
                 _intervalSeconds = GetDefaultIntervalSeconds();
+            _normalIntervalSeconds = _intervalSeconds;
         }
 
         /// <summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 
@@ -14,7 +15,7 @@ namespace VPNTray
         /// Guards against overlapping runs, because both the engine and variable callbacks can
         /// start a check.
         /// </summary>
-        private volatile bool _isChecking = false;
+        private int _isChecking = 0;
 
         private string _geoIp;
         public string GeoIp { get => _geoIp; private set { if (_geoIp != value) { _geoIp = value; OnPropertyChanged(nameof(GeoIp)); } } }
@@ -61,10 +62,8 @@ namespace VPNTray
         {
             // A run that is already in progress makes later calls return at once, so they are
             // dropped rather than queued.
-            if (_isChecking)
+            if (Interlocked.CompareExchange(ref _isChecking, 1, 0) != 0)
                 return;
-
-            _isChecking = true;
 
             try
             {
@@ -137,7 +136,7 @@ namespace VPNTray
             }
             finally
             {
-                _isChecking = false;
+                Interlocked.Exchange(ref _isChecking, 0);
             }
         }
     }

@@ -112,7 +112,7 @@ namespace VPNTray
 
             // After a successful lookup the normal interval replaces any shorter retry interval
             // left by an earlier failure.
-            _intervalSeconds = GetDefaultIntervalSeconds();
+            _intervalSeconds = _normalIntervalSeconds;
             int successfulPings = 0;
             var roundtripTimes = new List<long>();
             var pingTarget = addresses[0];
@@ -144,8 +144,9 @@ namespace VPNTray
                             {
                                 int ttl = reply.Options.Ttl;
                                 // Guesses the sender's initial TTL from common defaults: a reply
-                                // with TTL 120 gives 128 − 120 = 8 hops, TTL 57 gives 64 − 57 = 7.
-                                int estimatedInitialTtl = (ttl <= 64) ? 64 : 128;
+                                // with TTL 120 gives 128 − 120 = 8 hops, TTL 57 gives 64 − 57 = 7,
+                                // TTL 250 gives 255 − 250 = 5.
+                                int estimatedInitialTtl = (ttl <= 64) ? 64 : (ttl <= 128) ? 128 : 255;
                                 int currentHopCount = estimatedInitialTtl - ttl;
                                 minHopCount = Math.Min(currentHopCount, minHopCount);
                             }

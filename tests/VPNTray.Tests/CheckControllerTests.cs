@@ -29,14 +29,14 @@ namespace VPNTray.Tests
         public async Task PingRowPingsLoopbackAndRetriesSoonWithoutTarget()
         {
             var store = new VariableStore();
-            var loopback = new PingCheckController(new Dictionary<string, string> { ["Data"] = "127.0.0.1" }, store);
+            var loopback = new PingCheckController(new Dictionary<string, string> { ["Data"] = "127.0.0.1", ["Interval"] = "300" }, store);
             var noTarget = new PingCheckController(new Dictionary<string, string> { ["Data"] = "{WG0_SERVER_IP}" }, store);
 
             await Task.WhenAll(loopback.ExecuteAsync(), noTarget.ExecuteAsync());
 
             Assert.Equal(CheckStatus.Success, loopback.Status);
             Assert.StartsWith("5/5", loopback.PingTime);
-            Assert.True(loopback.NextRun > DateTime.Now.AddSeconds(20));
+            Assert.True(loopback.NextRun > DateTime.Now.AddSeconds(200));
             Assert.Equal(CheckStatus.Warning, noTarget.Status);
             Assert.Equal("Kein Ziel angegeben", noTarget.ResolvedIp);
             Assert.True(noTarget.NextRun < DateTime.Now.AddSeconds(2));
