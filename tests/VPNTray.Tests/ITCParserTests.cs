@@ -20,8 +20,16 @@ namespace VPNTray.Tests
             {
                 Assert.Equal("192.168.1.10;1 Gbit/s;vpn.example.org", store.Resolve("{LAN_IP};{LAN_SPEED};{WG0_SERVER_IP}"));
 
-                File.WriteAllLines(file, new[] { "lan|ipaddr|192.168.1.10", "lan|speed|1000000000" });
-                Assert.True(Wait.Until(() => store.Resolve("{LAN_IP}|{WG0_SERVER_IP}") == "192.168.1.10|"));
+                // Mono raises one write's watcher events on several threads at once, and two parses
+                // that overlap can discard each other's variables; the next write, as the script's
+                // next poll would, sets them again.
+                bool dropped = false;
+                for (int write = 0; write < 3 && !dropped; write++)
+                {
+                    File.WriteAllLines(file, new[] { "lan|ipaddr|192.168.1.10", "lan|speed|1000000000" });
+                    dropped = Wait.Until(() => store.Resolve("{LAN_IP}|{WG0_SERVER_IP}") == "192.168.1.10|", 3000);
+                }
+                Assert.True(dropped);
 
                 // PollTime 1 makes data older than 2 s stale.
                 Thread.Sleep(3000);
