@@ -24,9 +24,7 @@ namespace VPNTray
         {
             // The resolved data goes into ResultText and the name into DisplayName; no network
             // call is made, so the check always ends in Success.
-            string log = _variableStore.Resolve(_dataTemplate);
-            ResultText = log;
-            log = _variableStore.Resolve(_dataTemplate);
+            ResultText = _variableStore.Resolve(_dataTemplate);
             DisplayName = _variableStore.Resolve(_nameTemplate);
             Status = CheckStatus.Success;
 
