@@ -36,7 +36,7 @@ namespace VPNTray
         /// </summary>
         public bool IsUiVisible { get; set; }
 
-        // Feld zur Speicherung des Eco-Modus-Status
+        // When true, every due check runs even while the UI is hidden.
         private bool _powerMode;
 
         public CheckEngine(List<BaseCheckController> controllers, ITCParser itcParser, bool powerMode)

@@ -72,7 +72,7 @@ namespace VPNTray
                 GeoOrg = string.Empty;
                 GeoCity = string.Empty;
 
-                // Short pause, likely so the new route is in place before the lookup; a network
+                // Short pause so the new route is in place before the lookup; a network
                 // change often sets several variables at once.
                 await Task.Delay(500);
 
